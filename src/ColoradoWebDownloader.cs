@@ -205,9 +205,18 @@ namespace ObraTra.Colorado
         /// unsuccessful, the function will throw the InvalidLoginException function.</remarks>
         private HttpWebResponse GetTimeClockResponse(HttpWebRequest request)
         {
-            HttpWebResponse response;
+            HttpWebResponse response = null;
             do
             {
+                // An answered request is never sent again, so each refetch sends a new request for the same URI
+                if (response != null)
+                {
+                    response.Close();
+                    HttpWebRequest objNextRequest = (HttpWebRequest)WebRequest.Create(request.RequestUri);
+                    objNextRequest.Timeout = request.Timeout;
+                    request = objNextRequest;
+                }
+
                 //Setup the request and get the response 
                 SetupRequest(request);
                 request.AllowAutoRedirect = false;
