@@ -99,7 +99,7 @@ namespace ObraTra.Colorado
                     columnName = columnName.Trim(new char[] {'\"'});
                     DataColumn dc = new DataColumn();
                     dc.ColumnName = columnName;
-                    if (columnName.ToUpper().StartsWith("INT"))
+                    if (columnName.ToUpper().StartsWith("INT") && columnName.ToUpper() != "INTIME")   // INTIME is the in-time, typed as OUTTIME is
                     {
                         dc.DataType = typeof(int);  // this will mess up boolean output but how the heck do we know?
                     }
