@@ -187,8 +187,8 @@ namespace ObraTra.Colorado.Stubs
         /// </summary>
         private static string ToCsv(JsonNode[] rows)
         {
-            StringBuilder sb = new StringBuilder();
             if (rows.Length == 0) return string.Empty;
+            StringBuilder sb = new StringBuilder();
             sb.Append(string.Join(",", rows[0].AsObject().Select(column => column.Key)) + "\r\n");
             foreach (JsonNode objRow in rows)
             {
