@@ -34,7 +34,6 @@ namespace ObraTra.Colorado
         /// <param name="passWord">Password associated with the username</param>
         private ColoradoWebDownloader(Uri clockUri, string userName, string passWord)
         {
-            System.Net.ServicePointManager.ServerCertificateValidationCallback = callback;
             objClockURI = new Uri(clockUri.GetLeftPart(UriPartial.Authority));
             strUserName = userName;
             strPassword = passWord;
@@ -126,13 +125,14 @@ namespace ObraTra.Colorado
 
         /// <summary>
         /// Setup any web request information that needs to be shared between requests
-        /// This includes settings the user agent for the downloader and setting the cookie container.
+        /// This includes settings the user agent for the downloader, setting the cookie container and accepting the clock's certificate.
         /// </summary>
         /// <param name="request">The web request to setup for the cookie container</param>
         private void SetupRequest(HttpWebRequest request)
         {
             request.CookieContainer = objCookieContainer;
             request.UserAgent = USER_AGENT;
+            request.ServerCertificateValidationCallback = callback;    // only the clock's requests, not every request of the process
         }
 
         /// <summary>

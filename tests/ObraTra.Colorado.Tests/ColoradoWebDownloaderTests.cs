@@ -103,6 +103,10 @@ namespace ObraTra.Colorado.Tests
             string strUrl = StartClock(useSsl: "1");
             ColoradoWebDownloader objDownloader = ColoradoWebDownloader.Login(strUrl, "admin", PASSWORD);
             Assert.Equal(2, objDownloader.GetEmployeeList().Rows.Count);
+
+            // The clock's certificate is accepted for the downloader's requests only: another request refuses it and gets no answer
+            WebRequest objOtherRequest = WebRequest.Create("https://127.0.0.1:" + iHttpsPort + "/login.html");
+            Assert.Null(Assert.Throws<WebException>(() => objOtherRequest.GetResponse()).Response);
         }
 
         [Fact]
