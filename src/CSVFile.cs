@@ -148,7 +148,7 @@ namespace ObraTra.Colorado
                             {
                                 try
                                 {
-                                    newRow[j] = Convert.ToDouble(s.Trim(new char[] { '\"' }));
+                                    newRow[j] = Convert.ToDouble(s.Trim(new char[] { '\"' }), System.Globalization.CultureInfo.InvariantCulture);
                                 }
                                 catch (Exception)
                                 {

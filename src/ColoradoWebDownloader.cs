@@ -163,7 +163,7 @@ namespace ObraTra.Colorado
             //Build the timecard URI
             UriBuilder url = new UriBuilder(objClockURI);
             url.Path = "/report.html";
-            url.Query = "rt=2&type=7&from=" + startDate.ToString("MM/dd/yy") + "&to=" + endDate.ToString("MM/dd/yy") + "&eid=0&reid=0&export=1";
+            url.Query = "rt=2&type=7&from=" + startDate.ToString("MM/dd/yy", System.Globalization.CultureInfo.InvariantCulture) + "&to=" + endDate.ToString("MM/dd/yy", System.Globalization.CultureInfo.InvariantCulture) + "&eid=0&reid=0&export=1";
 
             // Download the timecards
             HttpWebResponse response = GetTimeClockResponse(url.Uri);

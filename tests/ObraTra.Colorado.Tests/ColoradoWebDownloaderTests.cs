@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -113,7 +114,17 @@ namespace ObraTra.Colorado.Tests
         public void TimeCards_RangeGivesTypedRows()
         {
             ColoradoWebDownloader objDownloader = ColoradoWebDownloader.Login(StartClock(), "admin", PASSWORD);
-            DataTable dtTimeCards = objDownloader.GetTimeCardExportDataTable(new DateTime(2026, 12, 1), new DateTime(2026, 12, 2));
+            DataTable dtTimeCards;
+            CultureInfo objCulture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");  // a dot between day, month and year, a comma before decimals
+            try
+            {
+                dtTimeCards = objDownloader.GetTimeCardExportDataTable(new DateTime(2026, 12, 1), new DateTime(2026, 12, 2));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = objCulture;
+            }
 
             Assert.Equal(2, dtTimeCards.Rows.Count);
             DataRow objRow = dtTimeCards.Rows[0];
