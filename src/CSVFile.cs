@@ -68,7 +68,7 @@ namespace ObraTra.Colorado
                         break;
                 }
             }
-            if (splitString != "") splitStrings.Add(splitString);
+            splitStrings.Add(splitString);    // the last field, even when the line ends with a comma
             string[] returnValue = (string[])splitStrings.ToArray(typeof(string));
             return returnValue;
         }
@@ -121,10 +121,10 @@ namespace ObraTra.Colorado
                                     string colVal = (string)(al[j]);
                                     if ((colVal.Length > 0) && (colVal.StartsWith("\"")) && (colVal.EndsWith("\"")))
                                         dt.Columns[j].DataType = typeof(string);
-                                    else if (colVal.Contains("."))
+                                    else if (colVal.Contains(".") && Double.TryParse(colVal, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
                                         dt.Columns[j].DataType = typeof(double);
-                                    else
-                                        dt.Columns[j].DataType = typeof(int);
+                                    else if (colVal.Length == 0 || Int32.TryParse(colVal, out _))
+                                        dt.Columns[j].DataType = typeof(int);   // other unquoted text stays a string
                                     // note that DateTime is not implemented. Really hard to tell if a string is a dateTime
                                 }
                             }

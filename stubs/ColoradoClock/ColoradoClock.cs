@@ -183,7 +183,7 @@ namespace ObraTra.Colorado.Stubs
         }
 
         /// <summary>
-        /// Writes rows as the clock's CSV: a header line, strings in double quotes, numbers as the file wrote them, CRLF line ends
+        /// Writes rows as the clock's CSV: a header line, strings in double quotes, numbers and booleans as the file wrote them, null as an empty field, CRLF line ends
         /// </summary>
         private static string ToCsv(JsonNode[] rows)
         {
@@ -192,9 +192,9 @@ namespace ObraTra.Colorado.Stubs
             sb.Append(string.Join(",", rows[0].AsObject().Select(column => column.Key)) + "\r\n");
             foreach (JsonNode objRow in rows)
             {
-                sb.Append(string.Join(",", objRow.AsObject().Select(column => column.Value.GetValueKind() == JsonValueKind.String
+                sb.Append(string.Join(",", objRow.AsObject().Select(column => column.Value?.GetValueKind() == JsonValueKind.String
                     ? "\"" + ((string)column.Value).Replace("\"", "\"\"") + "\""
-                    : column.Value.ToJsonString())) + "\r\n");
+                    : column.Value?.ToJsonString())) + "\r\n");
             }
             return sb.ToString();
         }

@@ -58,8 +58,8 @@ namespace ObraTra.Colorado.Tests
                     {"intRuleMapsID": 95, "intBelongsToID": 2, "varRuleValue": "Forklift"}
                   ],
                   "employees": [
-                    {"employeeID": 1, "visibleID": "1001", "address": "", "displayAs": "Ana", "firstName": "Ana", "middleName": "", "lastName": "Ortiz", "active": 1, "edited": 0, "partnerKey": ""},
-                    {"employeeID": 2, "visibleID": "1002", "address": "", "displayAs": "Ben", "firstName": "Ben", "middleName": "", "lastName": "Hale, Jr.", "active": 1, "edited": 0, "partnerKey": ""}
+                    {"employeeID": 1, "visibleID": "1001", "address": "", "displayAs": "Ana", "firstName": "Ana", "middleName": "", "lastName": "Ortiz", "active": true, "edited": 0, "partnerKey": ""},
+                    {"employeeID": 2, "visibleID": "1002", "address": "", "displayAs": "Ben", "firstName": "Ben", "middleName": "", "lastName": "Hale, Jr.", "active": true, "edited": 0, "partnerKey": null}
                   ],
                   "timecards": [
                     {"employeeID": 2, "lastName": "Hale, Jr.", "inTime": "08:00a", "outTime": "04:30p", "intInDate": 10475040, "intOutDate": 10475550, "std": 480, "wage": 17.25},
@@ -180,7 +180,8 @@ namespace ObraTra.Colorado.Tests
             DataTable dtEmployees = ColoradoWebDownloader.Login(StartClock(), "admin", PASSWORD).GetEmployeeList();
             Assert.Equal(2, dtEmployees.Rows.Count);
             Assert.Equal(2, dtEmployees.Rows[1]["employeeID"]);
-            Assert.Equal("Hale, Jr.", dtEmployees.Rows[1]["lastName"]);
+            Assert.Equal("Hale, Jr.", dtEmployees.Rows[1]["lastName"]);     // a row that ends with an empty field
+            Assert.Equal("true", dtEmployees.Rows[1]["active"]);
         }
 
         [Fact]
