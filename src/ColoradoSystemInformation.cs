@@ -314,7 +314,7 @@ namespace ObraTra.Colorado
         {
             get
             {
-                return (bool)GetRuleMapValue(57, ColoradoTypes.Boolean);
+                return (bool?)GetRuleMapValue(57, ColoradoTypes.Boolean) ?? false;    // an older clock has no row for it
             }
         }
 
@@ -322,7 +322,7 @@ namespace ObraTra.Colorado
         {
             get
             {
-                return (bool)GetRuleMapValue(198, ColoradoTypes.Boolean);
+                return (bool?)GetRuleMapValue(198, ColoradoTypes.Boolean) ?? false;    // an older clock has no row for it
             }
         }
 

@@ -54,7 +54,6 @@ namespace ObraTra.Colorado.Tests
                     {"intRuleMapsID": 155, "intBelongsToID": 0, "varRuleValue": "7"},
                     {"intRuleMapsID": 162, "intBelongsToID": 0, "varRuleValue": "213"},
                     {"intRuleMapsID": 163, "intBelongsToID": 0, "varRuleValue": "CO-1"},
-                    {"intRuleMapsID": 198, "intBelongsToID": 0, "varRuleValue": "0"},
                     {"intRuleMapsID": 95, "intBelongsToID": 2, "varRuleValue": "Forklift"}
                   ],
                   "employees": [
@@ -158,7 +157,7 @@ namespace ObraTra.Colorado.Tests
             Assert.Equal(new DateTime(2026, 11, 15), objInfo.PayStartLast);
             Assert.Equal(new DateTime(2026, 11, 28), objInfo.PayEndLast);
             Assert.True(objInfo.IsCustomizeInstalled);
-            Assert.False(objInfo.IsVersion2);
+            Assert.False(objInfo.IsVersion2);   // the clock has no row 198
             Assert.Equal(7, objInfo.ClockNumber);
             Assert.Equal(1.5, objInfo.OT1Multiplier);
             Assert.Equal(2.0, objInfo.OT2Multiplier);
