@@ -74,7 +74,7 @@ namespace ObraTra.Colorado
         }
         public static DataTable StreamToDataTable(Stream csvFileStream)
         {   // we are not supporting insane csv files, like ones with /r or /n instead of /r/n
-            ArrayList retValue = new ArrayList();
+            ArrayList csvLines = new ArrayList();
             int rowLength = 0;
             while (rowLength >= 0)
             {
@@ -85,14 +85,14 @@ namespace ObraTra.Colorado
                     string[] splitCSVString = CSVCommaSplit(csvFileString);
                     ArrayList al = new ArrayList();
                     al.AddRange(splitCSVString);
-                    retValue.Add(al);
+                    csvLines.Add(al);
                 }
             }
-            if (retValue.Count > 0)
+            if (csvLines.Count > 0)
             {
                 DataTable dt = new DataTable();
                 // first line is the header line, so these are defined
-                ArrayList headerLine = (ArrayList)retValue[0];
+                ArrayList headerLine = (ArrayList)csvLines[0];
                 for (int i = 0; i < headerLine.Count; i++)
                 {
                     string columnName = (string)(headerLine[i]);
@@ -106,9 +106,9 @@ namespace ObraTra.Colorado
                     dt.Columns.Add(dc);
 
                 }
-                for (int i = 1; i < retValue.Count; i++)
+                for (int i = 1; i < csvLines.Count; i++)
                 {
-                    ArrayList al = (ArrayList)retValue[i];
+                    ArrayList al = (ArrayList)csvLines[i];
                     if (al.Count == dt.Columns.Count)
                     {
                         // first pass: determine type of columns

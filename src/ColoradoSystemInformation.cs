@@ -15,22 +15,22 @@ namespace ObraTra.Colorado
             Boolean
         }
 
-        private DataTable dtMyDataTable = null;
+        private DataTable dtSystemTable = null;
 
         internal ColoradoSystemInformation(DataTable rawSystemTable)
         {
-            dtMyDataTable = rawSystemTable;
+            dtSystemTable = rawSystemTable;
             System.Collections.Hashtable hashRuleMapTable = GetRuleMapHashTable();
 
             DataColumn newColumn = new DataColumn("RuleMapName", typeof(string));
-            dtMyDataTable.Columns.Add(newColumn);
+            dtSystemTable.Columns.Add(newColumn);
 
-            for (int i = 0; i < dtMyDataTable.Rows.Count; i++)
+            for (int i = 0; i < dtSystemTable.Rows.Count; i++)
             {
                 string ruleMapName;
-                if (hashRuleMapTable.Contains(Convert.ToInt32(dtMyDataTable.Rows[i]["intRuleMapsID"]))) ruleMapName = (string)hashRuleMapTable[Convert.ToInt32(dtMyDataTable.Rows[i]["intRuleMapsID"])];
-                else ruleMapName = dtMyDataTable.Rows[i]["intRuleMapsID"].ToString();
-                dtMyDataTable.Rows[i]["RuleMapName"] = ruleMapName;
+                if (hashRuleMapTable.Contains(Convert.ToInt32(dtSystemTable.Rows[i]["intRuleMapsID"]))) ruleMapName = (string)hashRuleMapTable[Convert.ToInt32(dtSystemTable.Rows[i]["intRuleMapsID"])];
+                else ruleMapName = dtSystemTable.Rows[i]["intRuleMapsID"].ToString();
+                dtSystemTable.Rows[i]["RuleMapName"] = ruleMapName;
             }
         }
 
@@ -377,7 +377,7 @@ namespace ObraTra.Colorado
                 filterString += " AND intBelongsToID = " + belongsToID.ToString();
             }
 
-            DataView objView = new DataView(dtMyDataTable, filterString, String.Empty, DataViewRowState.CurrentRows);
+            DataView objView = new DataView(dtSystemTable, filterString, String.Empty, DataViewRowState.CurrentRows);
             if (objView.Count > 0)
             {
                 string rawValue = objView[0]["varRuleValue"].ToString();

@@ -101,16 +101,16 @@ namespace ObraTra.Colorado
                     if (response.Headers["Location"].Contains("password.html")) throw new NeedToSetPasswordException();
 
                     //Check to see if server moved somewhere else and allow to go through it again
-                    UriBuilder nubNextOption = new UriBuilder(response.Headers["Location"]);
-                    if (objClockURI.Scheme != nubNextOption.Scheme)
+                    UriBuilder ubLocation = new UriBuilder(response.Headers["Location"]);
+                    if (objClockURI.Scheme != ubLocation.Scheme)
                     {
                         // Scheme change, change the URL and try again
-                        nubNextOption.Path = "";
-                        nubNextOption.Fragment = "";
-                        nubNextOption.Password = "";
-                        nubNextOption.UserName = "";
-                        nubNextOption.Query = "";
-                        objClockURI = nubNextOption.Uri;
+                        ubLocation.Path = "";
+                        ubLocation.Fragment = "";
+                        ubLocation.Password = "";
+                        ubLocation.UserName = "";
+                        ubLocation.Query = "";
+                        objClockURI = ubLocation.Uri;
                         continue;   // Goto next iteration of Login() loop
                     }
                 }
