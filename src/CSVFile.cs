@@ -69,8 +69,7 @@ namespace ObraTra.Colorado
                 }
             }
             splitStrings.Add(splitString);    // the last field, even when the line ends with a comma
-            string[] returnValue = (string[])splitStrings.ToArray(typeof(string));
-            return returnValue;
+            return (string[])splitStrings.ToArray(typeof(string));
         }
         public static DataTable StreamToDataTable(Stream csvFileStream)
         {   // we are not supporting insane csv files, like ones with /r or /n instead of /r/n

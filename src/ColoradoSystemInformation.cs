@@ -401,7 +401,7 @@ namespace ObraTra.Colorado
 
                     case ColoradoTypes.Decimal:
                         int percentMult = Convert.ToInt32(parsedValue);
-                        return ((double)percentMult) / 100.0;
+                        return percentMult / 100.0;
 
                     case ColoradoTypes.Boolean:
                         int boolvalue = Convert.ToInt32(parsedValue);

@@ -176,8 +176,7 @@ namespace ObraTra.Colorado
             }
 
             // Everything is ok, return the data
-            Stream xfer = response.GetResponseStream();
-            return xfer;
+            return response.GetResponseStream();
         }
 
         /// <summary>
@@ -264,8 +263,7 @@ namespace ObraTra.Colorado
             xfer.Close();
 
             // Create the object from the datafile
-            ColoradoSystemInformation csi = new ColoradoSystemInformation(dt);
-            return csi;
+            return new ColoradoSystemInformation(dt);
         }
 
         /// <summary>
@@ -304,8 +302,7 @@ namespace ObraTra.Colorado
             }
 
             // Everything is ok, return the data
-            Stream xfer = response.GetResponseStream();
-            return xfer;
+            return response.GetResponseStream();
         }
 
         /// <summary>
@@ -330,8 +327,7 @@ namespace ObraTra.Colorado
             }
 
             // Everything is ok, return the data
-            Stream xfer = response.GetResponseStream();
-            return xfer;
+            return response.GetResponseStream();
         }
 
         /// <summary>
