@@ -190,7 +190,7 @@ namespace ObraTra.Colorado
         {
             // Create the request
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
-            request.Timeout = -1;
+            request.Timeout = System.Threading.Timeout.Infinite;
             return GetTimeClockResponse(request);
         }
 
