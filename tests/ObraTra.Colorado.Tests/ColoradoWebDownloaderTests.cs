@@ -12,7 +12,7 @@ using Xunit;
 namespace ObraTra.Colorado.Tests
 {
     /// <summary>
-    /// The library's jobs, each run against the stand-in clock on loopback ports
+    /// Each call of the library, run against the stand-in clock on loopback ports
     /// </summary>
     public sealed class ColoradoWebDownloaderTests : IDisposable
     {
