@@ -376,11 +376,8 @@ namespace ObraTra.Colorado
         public bool EditEmployee(int employeeID, string visibleID, string address, string displayAs,
             string firstName, string middleName, string lastName, object active, object edited, string partnerKey)
         {
-            bool bActive = true, bEdited = true;
-            if (active != null && typeof(bool).IsAssignableFrom(active.GetType())) bActive = (bool)active;
-            else active = null;
-            if (edited != null && typeof(bool).IsAssignableFrom(edited.GetType())) bEdited = (bool)edited;
-            else edited = null;
+            if (!(active is bool)) active = null;
+            if (!(edited is bool)) edited = null;
 
             //Build the employee URI
             UriBuilder url = new UriBuilder(objClockURI);
